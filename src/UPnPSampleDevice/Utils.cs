@@ -160,9 +160,7 @@ namespace UPnPSampleDevice
 
         public static string RequestMACAddress(IPAddress addr)
         {
-            // The == here compares references, so only the IPAddress.Loopback instance itself is
-            // replaced. An equal address parsed elsewhere is not.
-            if (IPAddress.Loopback == addr)
+            if (IPAddress.Loopback.Equals(addr))
             {
                 addr = GetDefaultLocalIP();
             }
