@@ -150,7 +150,17 @@ namespace OpenSource.UPnP
 				while (true)
 				{
 					TcpClient client = listener.AcceptTcpClient();
-					ThreadPool.QueueUserWorkItem(state => Serve(client));
+					ThreadPool.QueueUserWorkItem(state =>
+					{
+						try
+						{
+							Serve(client);
+						}
+						catch (Exception)
+						{
+							// A client that breaks off its request gets no answer.
+						}
+					});
 				}
 			}
 			catch (Exception)
@@ -175,10 +185,6 @@ namespace OpenSource.UPnP
 					head.Add((byte)b);
 				}
 				string[] lines = Encoding.ASCII.GetString(head.ToArray()).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-				if (lines.Length == 0)
-				{
-					return;
-				}
 				string[] request = lines[0].Split(' ');
 				var headers = new Dictionary<string, string>();
 				foreach (string[] header in lines.Skip(1).Select(l => l.Split(new[] { ':' }, 2)).Where(h => h.Length == 2))
@@ -186,13 +192,7 @@ namespace OpenSource.UPnP
 					headers[header[0].Trim().ToUpperInvariant()] = header[1].Trim();
 				}
 				string length;
-				byte[] body = new byte[headers.TryGetValue("CONTENT-LENGTH", out length) ? int.Parse(length) : 0];
-				for (int read = 0; read < body.Length; )
-				{
-					int n = stream.Read(body, read, body.Length - read);
-					if (n == 0) break;
-					read += n;
-				}
+				byte[] body = new BinaryReader(stream).ReadBytes(headers.TryGetValue("CONTENT-LENGTH", out length) ? int.Parse(length) : 0);
 
 				string method = request[0], path = request.Length > 1 ? request[1] : "", type = "text/xml; charset=\"utf-8\"", extra = "";
 				int status = 200;

@@ -60,11 +60,13 @@ namespace OpenSource.UPnP
 		/// </summary>
 		protected void SetStateVariable(string name, string value)
 		{
+			List<string> sids;
 			lock (subscribers)
 			{
 				evented[name] = value;
+				sids = subscribers.Keys.ToList();
 			}
-			foreach (string sid in subscribers.Keys.ToList())
+			foreach (string sid in sids)
 			{
 				Notify(sid);
 			}
