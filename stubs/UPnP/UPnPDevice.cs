@@ -205,13 +205,13 @@ namespace OpenSource.UPnP
 				{
 					content = Encoding.UTF8.GetBytes(Description().ToString());
 				}
-				else if (method == "GET" && path == "/favicon.ico" && favicon != null)
+				else if (method == "GET" && path == "/favicon.ico")
 				{
 					favicon.Save(image);
 					content = image.ToArray();
 					type = "image/x-icon";
 				}
-				else if (method == "GET" && path == "/icon.png" && Icon != null)
+				else if (method == "GET" && path == "/icon.png")
 				{
 					Icon.Save(image, ImageFormat.Png);
 					content = image.ToArray();
@@ -260,7 +260,7 @@ namespace OpenSource.UPnP
 					new XElement(D + "modelName", ModelName),
 					new XElement(D + "modelNumber", ModelNumber),
 					new XElement(D + "UDN", udn),
-					Icon == null ? null : new XElement(D + "iconList", new XElement(D + "icon",
+					new XElement(D + "iconList", new XElement(D + "icon",
 						new XElement(D + "mimetype", "image/png"), new XElement(D + "width", Icon.Width), new XElement(D + "height", Icon.Height),
 						new XElement(D + "depth", Image.GetPixelFormatSize(Icon.PixelFormat)), new XElement(D + "url", "/icon.png"))),
 					new XElement(D + "serviceList", services.Select((s, i) => new XElement(D + "service",
