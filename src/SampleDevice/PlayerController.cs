@@ -85,9 +85,12 @@ namespace SampleDevice
 
         public void Stop() {
             if (p != null && !p.HasExited) {
-                // CloseMainWindow only requests a close and does not wait. The reference is
-                // dropped either way.
+                // CloseMainWindow only requests a close and does not wait. The process is
+                // released either way.
                 p.CloseMainWindow();
+            }
+            if (p != null) {
+                p.Dispose();
             }
             p = null;
         }

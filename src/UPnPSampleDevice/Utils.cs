@@ -43,7 +43,7 @@ namespace UPnPSampleDevice
             xmlText = xmlText.Replace("HOST_USER", host_user);
 
             string filename = Path.Combine(tempPath, "task_import.xml");
-            File.WriteAllText(filename, xmlText);
+            File.WriteAllText(filename, xmlText, System.Text.Encoding.Unicode);
             
             // Deleting first lets the create succeed when the task already exists. /f skips the
             // confirmation. If no task exists, the delete fails but the batch still runs the
@@ -112,6 +112,7 @@ namespace UPnPSampleDevice
             // Reading all output before returning drains the pipe, so schtasks cannot block on a
             // full buffer.
             String output = p.StandardOutput.ReadToEnd();
+            p.Dispose();
             if (output.ToLower().Contains(TaskName.ToLower())) {
                 return true;
             }
@@ -172,7 +173,10 @@ namespace UPnPSampleDevice
                 // Address gives the IPv4 address as an int in network byte order, and source 0
                 // lets the system choose. PhyAddrLen is updated to the returned length, giving
                 // text like "0A-1B-2C-3D-4E-5F".
-                SendARP((int)addr.Address, 0, MacAddr, ref PhyAddrLen);
+                if (SendARP((int)addr.Address, 0, MacAddr, ref PhyAddrLen) != 0)
+                {
+                    return String.Empty;
+                }
                 string resultMac = BitConverter.ToString(MacAddr, 0, PhyAddrLen);
                 return resultMac;
             }

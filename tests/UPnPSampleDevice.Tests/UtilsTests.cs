@@ -40,10 +40,19 @@ namespace UPnPSampleDevice.Tests
 		}
 
 		[Fact]
+		public void MacOfAnAbsentHostIsEmpty()
+		{
+			// Nothing in the LAN stand-in has this address, so no ARP answer comes.
+			Assert.Equal(String.Empty, Utils.RequestMACAddress(IPAddress.Parse("10.77.0.254")));
+		}
+
+		[Fact]
 		public void ReSchedulePcBootWritesTheTaskAndItsBatch()
 		{
 			string xml = Path.Combine(Path.GetTempPath(), "task_import.xml");
 			Utils.ReSchedulePcBoot(true);
+			// schtasks reads the file in the encoding its declaration names, UTF-16.
+			new System.Xml.XmlDocument().Load(xml);
 			string task = File.ReadAllText(xml);
 			Assert.Contains("<Command>" + Assembly.GetEntryAssembly().Location + "</Command>", task);
 			Assert.Contains("<Arguments>min</Arguments>", task);
