@@ -25,7 +25,7 @@ namespace SampleDevice
         /// </summary>
         private string commandMask = "-vvv --fullscreen --start-time={1} -- \"{0}\"";
 
-        public Boolean PlayerMssing
+        public Boolean PlayerMissing
         {
             get;
             private set;
@@ -33,7 +33,7 @@ namespace SampleDevice
 
         public PlayerController()
         {
-            PlayerMssing = !File.Exists(playerPath);
+            PlayerMissing = !File.Exists(playerPath);
         }
         public void SeekPosition(string pos)
         {
